@@ -193,11 +193,15 @@ namespace KillerService
         }
 
         /// <summary>
-        /// Raises ServiceConnectionChangedState only for a change after this call, checked about
-        /// once a second until Shutdown.
+        /// Raises ServiceConnectionChangedState only for a change after the first call, checked
+        /// about once a second until Shutdown.
         /// </summary>
         public void Initialize()
         {
+            if (_timer != null)
+            {
+                return;
+            }
             _bConnected = File.Exists(StatePath);
             _timer = new Timer(state =>
             {
