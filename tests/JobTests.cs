@@ -113,12 +113,12 @@ namespace SmartByteTelemetry.Tests
         public void AChangedLimitIsQueuedOncePerReportingPeriodAndMinusOneFallsBackToTheInterface()
         {
             SmartbyteActivityMonitor.SetSecondsReportingFrequency(4);
-            var queued = RunMonitored(8, t => "BandwidthControl true\nInterface 5000 6000\nNetwork n 1000 " + (t < 5 ? "2000" : t < 6.5 ? "-1" : "3000"));
+            var queued = RunMonitored(8, t => "BandwidthControl true\nInterface 5000 6000\nNetwork n " + (t < 5 ? "1000 2000" : t < 6.5 ? "-1 -1" : "1000 3000"));
 
             var changed = queued.Single(m => (int)m["EventId"] == (int)EventID.SmartByte_SettingsChanged);
             Assert.Equal("True", (string)changed["BandwidthChanged"]);
             Assert.Equal("6000", (string)changed["NewD"]);
-            Assert.Equal("1000", (string)changed["NewU"]);
+            Assert.Equal("5000", (string)changed["NewU"]);
         }
 
         [Theory]
