@@ -66,7 +66,7 @@ namespace Dell.Pla.Azure.MessageClient
 
 namespace Dell.Pla.Azure.MessageClient.Marshal
 {
-    public class StoredMessage
+    class StoredMessage
     {
         public Guid Id { get; set; }
         [JsonConverter(typeof(StringEnumConverter))]
