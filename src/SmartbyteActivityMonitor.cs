@@ -26,6 +26,7 @@ namespace SmartByteTelemetry
         INetworkInfo _networkInfoConnected;
         int _iNumberNetworksConnected;
         KillerBackgroundWorker _backgroundWorker = new KillerBackgroundWorker();
+        bool _bRestartBackgroundThread = false;
 
         List<IProcessDomainInfo> _listProcessDomainInfo = new List<IProcessDomainInfo>();
         Dictionary<string, IProcessDomainInfo> _dictionaryNameToProcessDomainInfo = new Dictionary<string, IProcessDomainInfo>();
@@ -63,6 +64,7 @@ namespace SmartByteTelemetry
             _backgroundWorker.WorkerReportsProgress = true;
             _backgroundWorker.DoWork += new DoWorkEventHandler(BackgroundWorker_DoWork);
             _backgroundWorker.ProgressChanged += new ProgressChangedEventHandler(_backgroundWorker_ProgressChanged);
+            _backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_backgroundWorker_RunWorkerCompleted);
 
             // The handler is attached before Initialize so that a connection change raised during
             // initialization is not missed.
@@ -91,6 +93,17 @@ namespace SmartByteTelemetry
 
         void _backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
+        }
+
+        void _backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            lock (_backgroundWorker)
+            {
+                if (_bRestartBackgroundThread)
+                {
+                    StartBackgroundThread();
+                }
+            }
         }
 
         /// <summary>
@@ -157,13 +170,21 @@ namespace SmartByteTelemetry
 
         void StartBackgroundThread()
         {
-            // Called again on reconnect; that throws if the previous worker has not yet seen its
-            // cancellation and finished.
-            _backgroundWorker.RunWorkerAsync();
+            // Called again on reconnect; a previous worker that has not yet seen its cancellation
+            // and finished is started again when it completes.
+            lock (_backgroundWorker)
+            {
+                _bRestartBackgroundThread = _backgroundWorker.IsBusy;
+                if (!_bRestartBackgroundThread)
+                {
+                    _backgroundWorker.RunWorkerAsync();
+                }
+            }
         }
 
         void StopBackgroundThread()
         {
+            _bRestartBackgroundThread = false;
             _backgroundWorker.CancelAsync();
         }
 

@@ -58,9 +58,10 @@ namespace SmartByteTelemetry.Tests
 
         /// <summary>
         /// Runs the program for the given seconds with the network service fed a state file,
-        /// rewritten every 100 ms from its elapsed time; returns the messages queued meanwhile.
+        /// rewritten every 100 ms from its elapsed time, after the start action has run; returns the
+        /// messages queued meanwhile.
         /// </summary>
-        public static List<JObject> RunMonitored(double seconds, Func<double, string> state)
+        public static List<JObject> RunMonitored(double seconds, Func<double, string> state, Action<Form1> start = null)
         {
             Environment.SetEnvironmentVariable("NETWORK_SERVICE_STATE", StatePath);
             int iBefore = Messages().Count;
@@ -68,6 +69,7 @@ namespace SmartByteTelemetry.Tests
             File.WriteAllText(StatePath, state(0));
             Run(form =>
             {
+                start?.Invoke(form);
                 while (clock.Elapsed.TotalSeconds < seconds)
                 {
                     Thread.Sleep(100);

@@ -119,6 +119,19 @@ namespace SmartByteTelemetry.Tests
             Assert.Equal("True", (string)changed["BandwidthChanged"]);
             Assert.Equal("6000", (string)changed["NewD"]);
             Assert.Equal("5000", (string)changed["NewU"]);
+
+            // The service disconnects and connects again while the worker still sleeps.
+            SmartbyteActivityMonitor.SetSecondsReportingFrequency(1);
+            queued = RunMonitored(4, t => "BandwidthControl true\nNetwork n 1000 " + (t < 2 ? "2000" : "3000"), form =>
+            {
+                var monitor = Field(form, "_smartbyteActivityMonitor");
+                var handler = monitor.GetType().GetMethod("Service_ConnectionChangedState", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (bool bConnected in new[] { false, true })
+                {
+                    handler.Invoke(monitor, new object[] { null, new ServiceConnectionStateEventArgs { Connected = bConnected } });
+                }
+            });
+            Assert.Contains(queued, m => (string)m["NewD"] == "3000");
         }
 
         [Theory]
