@@ -29,6 +29,8 @@ namespace SmartByteTelemetry
         bool _bRestartBackgroundThread = false;
 
         List<IProcessDomainInfo> _listProcessDomainInfo = new List<IProcessDomainInfo>();
+        // GetProcessDomainlist may replace the list, so the lock is on an object of its own.
+        readonly object _lockProcessDomainInfo = new object();
         Dictionary<string, IProcessDomainInfo> _dictionaryNameToProcessDomainInfo = new Dictionary<string, IProcessDomainInfo>();
 
         Form1 _form = null;
@@ -145,7 +147,7 @@ namespace SmartByteTelemetry
 
                             // The lock guards the list that ServiceDisconnected clears from
                             // another thread.
-                            lock (_listProcessDomainInfo)
+                            lock (_lockProcessDomainInfo)
                             {
                                 if (_IKillerNetworkService.GetProcessDomainlist(true, ref _listProcessDomainInfo))
                                 {
@@ -200,7 +202,10 @@ namespace SmartByteTelemetry
 
         void ServiceDisconnected()
         {
-            _listProcessDomainInfo.Clear();
+            lock (_lockProcessDomainInfo)
+            {
+                _listProcessDomainInfo.Clear();
+            }
             StopBackgroundThread();
         }
 
