@@ -226,8 +226,7 @@ namespace SmartByteTelemetry
 
         /// <summary>
         /// A limit of -1 from the current network is replaced by the default interface maximum. The
-        /// result is then the success of that second call, and its value may be left unset when it
-        /// fails.
+        /// result is then the success of that second call, and the limit stays -1 when it fails.
         /// </summary>
         bool GetUploadDownloadLimits(out long lUploadLimit, out long lDownloadLimit)
         {
@@ -243,12 +242,12 @@ namespace SmartByteTelemetry
                     long lUploadMax, lDownloadMax;
                     bSucceeded = _IKillerNetworkService.GetDefaultNetworkInterfaceLimits(out lUploadMax, out lDownloadMax);
 
-                    if (lUploadLimit == -1)
+                    if (lUploadLimit == -1 && bSucceeded)
                     {
                         lUploadLimit = lUploadMax;
                     }
 
-                    if (lDownloadLimit == -1)
+                    if (lDownloadLimit == -1 && bSucceeded)
                     {
                         lDownloadLimit = lDownloadMax;
                     }
