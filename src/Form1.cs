@@ -73,6 +73,10 @@ namespace SmartByteTelemetry
             {
                 bUninstalled = true;
             }
+            else
+            {
+                registryKeyUninstall.Close();
+            }
 
             {
                 if (Settings1.Default.Uninstalled != bUninstalled)
