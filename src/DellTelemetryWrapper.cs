@@ -121,7 +121,16 @@ namespace SmartByteTelemetry
         { 
             if (_client == null)
             {
-                Initialize();
+                try
+                {
+                    Initialize();
+                }
+                catch (Exception)
+                {
+                    // A client whose setup failed is dropped, so the next call sets it up again.
+                    _client = null;
+                    throw;
+                }
             }
             return _client != null;
         }
